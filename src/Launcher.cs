@@ -86,9 +86,9 @@ internal static class Launcher
         proc.BeginErrorReadLine();
 
         while (!proc.HasExited) { System.Threading.Thread.Sleep(250); }
-        // HasExited does not wait for the asynchronous reader, so this pause gives the last error
-        // lines time to arrive before the buffer is read.
-        System.Threading.Thread.Sleep(300);
+        // HasExited does not wait for the asynchronous reader, so this wait lets the last error
+        // lines arrive, up to the end of the stream, before the buffer is read.
+        proc.WaitForExit();
 
         int code = proc.ExitCode;
         if (code != 0)

@@ -46,6 +46,9 @@ check disc "$out" "False "
 # failure: a script that writes errors and exits 7 makes a box, and 7 comes back.
 launch '[Console]::Error.WriteLine("first"); [Console]::Error.WriteLine("second"); exit 7'
 check failure "$code $box" "7 1"
+# and the box waits for error lines still coming when the script has exited.
+launch "[Diagnostics.Process]::Start('sh', '-c \"sleep 2; echo late >&2; touch late\"'); exit 1"
+check failure "$code $(ls "$dir" | grep -c late)" "1 1"
 
 # no app/app.ps1 beside the launcher: a box, and 1.
 launch ''
