@@ -39,15 +39,15 @@ internal static class Launcher
         // Forward any --disc <path> the user passed to the script.
         for (int i = 0; i < args.Length; i++)
         {
-            string a = args[i];
+            string arg = args[i];
             string value = null;
             // Seven is the length of "--disc=", so "--disc=D:\" yields "D:\"; since the loop keeps
             // going, a later --disc overwrites an earlier one.
-            if (a.StartsWith("--disc="))
+            if (arg.StartsWith("--disc="))
             {
-                value = a.Substring(7);
+                value = arg.Substring(7);
             }
-            else if (a == "--disc" && i + 1 < args.Length)
+            else if (arg == "--disc" && i + 1 < args.Length)
             {
                 value = args[i + 1];
             }
